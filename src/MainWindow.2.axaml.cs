@@ -18,7 +18,6 @@ using SukiUI;
 using SukiUI.Controls;
 using SukiUI.Toasts;
 using SukiUI.Dialogs;
-using SukiUI.Enums;
 using S302_CSHARP.Helpers;
 using System.Linq;
 
@@ -666,6 +665,15 @@ namespace S302_CSHARP
                 logWatcher.Dispose();
                 logWatcher = null;
             }
+        }
+
+        /// <summary>
+        /// Makes sure the log is followed, then reads what is new in it.
+        /// </summary>
+        private async Task UpdateLogContent()
+        {
+            await StartLogWatcherAsync();
+            await DoUpdateLogContent();
         }
 
         /// <summary>

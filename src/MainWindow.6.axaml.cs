@@ -19,7 +19,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Runtime.InteropServices;
 using S302_CSHARP.Helpers;
-using SukiUI.Enums;
 using SukiUI.Controls;
 using SukiUI.Dialogs;
 using SukiUI.Toasts;
@@ -182,11 +181,11 @@ public partial class MainWindow : SukiWindow
         try
         {
             InitLogWatcher();
-            // The null check stops repeated calls from stacking timers. The one timer calls bx on
-            // a thread-pool thread every 500 ms, after a first 500 ms delay.
+            // The null check stops repeated calls from stacking timers. The one timer calls
+            // MainWindow_Opened on a thread-pool thread every 500 ms, after a first 500 ms delay.
             if (delayedLogCheckTimer == null)
             {
-                delayedLogCheckTimer = new System.Threading.Timer(bx, null, 500, 500);
+                delayedLogCheckTimer = new System.Threading.Timer(MainWindow_Opened, null, 500, 500);
             }
         }
         catch

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -209,6 +210,8 @@ public partial class MainWindow
     private void AllProxyCheckBox_Checked(object sender, RoutedEventArgs e) { ToggleAllProxy(true); }
 
     private void AllProxyCheckBox_Unchecked(object sender, RoutedEventArgs e) { ToggleAllProxy(false); }
+
+    private void AllProxyCheckBox_IsCheckedChanged(object sender, RoutedEventArgs e) { if (sender is CheckBox { IsChecked: true }) AllProxyCheckBox_Checked(sender, e); else AllProxyCheckBox_Unchecked(sender, e); }
 
     private void ToggleAllProxy(bool check)
     {

@@ -59,6 +59,7 @@ namespace S302_CSHARP
 
         // 提权尝试的命令行参数标记
         private const string ELEVATION_ATTEMPT_ARG = "--elevation-attempt";
+        private bool HasElevationAttempted = Environment.GetCommandLineArgs().Contains(ELEVATION_ATTEMPT_ARG);
 
         // 执行单例保障或标记为重复进程
         private bool _isDuplicateInstance = false;
@@ -378,6 +379,18 @@ namespace S302_CSHARP
 
                 Environment.Exit(0);
             }
+        }
+
+        /// <summary>
+        /// Starts an elevated copy through RequestElevation and returns true; returns false when
+        /// no elevation is wanted or this process is already such a copy.
+        /// </summary>
+        private bool RestartWithElevation(bool requireElevation)
+        {
+            if (!requireElevation || Environment.GetCommandLineArgs().Contains(ELEVATION_ATTEMPT_ARG)) return false;
+            RequestElevation();
+            HasElevationAttempted = true;
+            return true;
         }
 
         public static bool HasFullDiskAccess()
