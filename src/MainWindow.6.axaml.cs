@@ -39,7 +39,7 @@ namespace S302_CSHARP;
 /// </summary>
 public partial class MainWindow : SukiWindow
 {
-    private async void ResetAddHostCert()
+    internal async void ResetAddHostCert()
     {
         // A failure stops the loop at that file, so files already deleted stay deleted, later ones
         // remain, and the error toast shows why.
@@ -74,7 +74,7 @@ public partial class MainWindow : SukiWindow
         }
     }
 
-    private async void ResetSiteCert()
+    internal async void ResetSiteCert()
     {
         try
         {
