@@ -59,7 +59,7 @@ namespace S302_CSHARP
 
         // 提权尝试的命令行参数标记
         private const string ELEVATION_ATTEMPT_ARG = "--elevation-attempt";
-        private bool HasElevationAttempted = Environment.GetCommandLineArgs().Contains(ELEVATION_ATTEMPT_ARG);
+        private bool HasElevationAttempted { get; set; } = Environment.GetCommandLineArgs().Contains(ELEVATION_ATTEMPT_ARG);
 
         // 执行单例保障或标记为重复进程
         private bool _isDuplicateInstance = false;

@@ -131,7 +131,8 @@ public class MainWindowTests
         var window = Open();
         var log = window.Find<TextBox>("LogTextBox");
         await Until(() => !string.IsNullOrEmpty(log.Text));
-        Assert.StartsWith("[2026/01/01 00:00:00.000] line 502\n", log.Text);
+        Assert.DoesNotContain("] line 500\n", log.Text);
+        Assert.EndsWith("] line 1500\n", log.Text);
 
         window.Find<RadioButton>("LogAllRadioButton").IsChecked = true;
         Assert.StartsWith("[2026/01/01 00:00:00.000] line 1\n", log.Text);
