@@ -682,6 +682,9 @@ namespace S302_CSHARP
         /// </summary>
         private async Task DoUpdateLogContent()
         {
+            // Callers run at once (start-up, the poll timer, the loop after a start); one read at a
+            // time keeps two of them from appending the same bytes after the same _lastLogLength.
+            await _logReadLock.WaitAsync();
             try
             {
                 // 如果窗口不是激活状态
@@ -778,6 +781,10 @@ namespace S302_CSHARP
             catch
             {
                 // 忽略日志读取错误
+            }
+            finally
+            {
+                _logReadLock.Release();
             }
         }
 

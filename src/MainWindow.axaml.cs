@@ -65,6 +65,7 @@ namespace S302_CSHARP
         private bool _isDuplicateInstance = false;
 
         private long _lastLogLength;
+        private readonly SemaphoreSlim _logReadLock = new SemaphoreSlim(1, 1);
         private DateTime? _backgroundEntryTime;
         private bool _isErrorDialogShowing;
 
@@ -498,9 +499,11 @@ namespace S302_CSHARP
                 versionText.Text = $"Ver.{Version}";
             }
 
-            // Polls service status every 2000 ms starting at once. The callback runs on a
-            // thread-pool thread, so anything it changes in the UI has to be marshalled back.
-            statusCheckTimer = new Timer(CheckServiceStatus, null, 0, 2000);
+            // Polls service status every 2000 ms from one period on, since the direct call below
+            // does the first check: two checks at once would both open the lock file, and the one
+            // that fails would read as running. The callback runs on a thread-pool thread, so
+            // anything it changes in the UI has to be marshalled back.
+            statusCheckTimer = new Timer(CheckServiceStatus, null, 2000, 2000);
             CheckServiceStatus(null); // 执行一次状态检查
 
             UpdateLogContent();

@@ -142,6 +142,18 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task Log_already_there_at_start_shows_each_line_once()
+    {
+        File.WriteAllText(PathOf("S302.log"), "alpha\nbeta\ngamma\n");
+        // With the UI thread busy, the poll timer reads beside the start-up read before that one
+        // has moved its offset on.
+        var window = Open(busyMs: 1000);
+        await Task.Delay(1000);
+        await Until(() => true);
+        Assert.Equal("alpha\nbeta\ngamma\n", window.Find<TextBox>("LogTextBox").Text);
+    }
+
+    [AvaloniaFact]
     public async Task Editor_opens_the_template_saves_and_goes_back_to_settings()
     {
         var window = Open();

@@ -84,7 +84,11 @@ public class ServiceTests
         await Task.Delay(1500);
         await Until(() => true);
         IniParser.IniWrite(PathOf("S302.ini"), "Setting", "autostart", "1");
+        // A lock file left by an earlier run: a start-up status check that collides with another
+        // on it reads as running, and autostart then takes the stop branch.
+        File.WriteAllText(PathOf("S302.lock"), "");
         var window = Open();
+        await Until(() => Log().Contains("服务已启动"));
         await Until(() => window.StartLabel() == "停止服务");
         await Stop(window);
     }

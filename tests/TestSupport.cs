@@ -39,11 +39,13 @@ public static class TestSupport
         IniParser.ini_profile = "";
     }
 
-    /// <summary>Opens the main window as the app does, and lets its start-up jobs run.</summary>
-    public static MainWindow Open()
+    /// <summary>Opens the main window as the app does, and lets its start-up jobs run; busyMs keeps
+    /// the UI thread busy first, as on a loaded machine.</summary>
+    public static MainWindow Open(int busyMs = 0)
     {
         var window = new MainWindow();
         OpenWindows.Add(window);
+        System.Threading.Thread.Sleep(busyMs);
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
