@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using SukiUI.Dialogs;
@@ -91,5 +92,22 @@ public class ServiceTests
         await Until(() => Log().Contains("服务已启动"));
         await Until(() => window.StartLabel() == "停止服务");
         await Stop(window);
+    }
+
+    [AvaloniaFact]
+    public async Task Tray_menu_starts_and_stops_the_service_and_follows_it()
+    {
+        IniParser.IniWrite(PathOf("S302.ini"), "Setting", "web_docs", "1");
+        var before = TrayIcon.GetIcons(Application.Current!)?.Count ?? 0;
+        var window = Open();
+        await Until(() => TrayIcon.GetIcons(Application.Current!)?.Count > before);
+        var item = (NativeMenuItem)TrayIcon.GetIcons(Application.Current!)![before].Menu!.Items[1];
+        Assert.Equal("启动服务", item.Header);
+
+        ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
+        await Until(() => Log().Contains("服务已启动") && item.Header == "停止服务");
+        ((INativeMenuItemExporterEventsImplBridge)item).RaiseClicked();
+        await Until(() => item.Header == "启动服务" && !BackendLeft());
+        Assert.Equal("启动服务", window.StartLabel());
     }
 }

@@ -228,6 +228,11 @@ public class TrayIconHelper
                 
                 _trayIcon.Menu = menu;
                 _trayIcon.IsVisible = true;
+
+                // The platform icon is made only once the icon is in the application's tray icons.
+                var icons = TrayIcon.GetIcons(Avalonia.Application.Current!) ?? new TrayIcons();
+                icons.Add(_trayIcon);
+                TrayIcon.SetIcons(Avalonia.Application.Current!, icons);
             });
             
             // Success stops the retry timer and resets the counter, so a successful timer tick
