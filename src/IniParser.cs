@@ -10,8 +10,7 @@ namespace S302_CSHARP
     public class IniParser
     {
         /// <summary>
-        /// Holds the last file text read by ini_load and is reused when the file is absent, so a
-        /// lookup on a missing file reads whatever file was loaded before.
+        /// Holds the last file text read by ini_load; a missing file leaves it empty.
         /// </summary>
         public static string ini_profile = "";
 
@@ -20,10 +19,7 @@ namespace S302_CSHARP
             try
             {
                 // 파일이 있으면 캐시(확인 필요 시 갱신)
-                if (File.Exists(filePath))
-                {
-                    ini_profile = File.ReadAllText(filePath);
-                }
+                ini_profile = File.Exists(filePath) ? File.ReadAllText(filePath) : "";
 
                 // Blank lines and lines starting with ';' are skipped; a key line without '=' or
                 // with '=' first never matches.

@@ -257,9 +257,8 @@ public partial class MainWindow : SukiWindow
         // Cleared first so that change handlers firing during the rebuild below can tell the list
         // is not ready yet.
         _isInitialized = false;
-        // Load_ini must run before every ini_load call that follows, because it fills
-        // IniParser.ini_profile from S302_rules.ini; when the file is missing, the old profile
-        // text is kept.
+        // Load_ini fills IniParser.ini_profile from S302_rules.ini; each ini_load call that
+        // follows reads its own file again, and a missing file reads as empty.
         Load_ini();
         LoadCdnList();
         Load_S302();

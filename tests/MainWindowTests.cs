@@ -102,6 +102,11 @@ public class MainWindowTests
         Assert.Equal("监听端口 + PAC 模式", next.Find<TextBlock>("Info_ProxyMode").Text);
         Assert.Equal("已开启: (1)", next.Find<TextBlock>("Info_CDN").Text);
         Assert.Equal("已开启", next.Find<TextBlock>("Info_DnsMode").Text);
+
+        // A lookup in a missing file finds nothing, not the values of the file read before it.
+        Assert.Equal("127.0.0.2", Setting("listen_ip"));
+        File.Delete(PathOf("S302.ini"));
+        Assert.Equal("", Setting("listen_ip"));
     }
 
     [AvaloniaFact]

@@ -36,7 +36,6 @@ public static class TestSupport
             foreach (var radio in old.GetLogicalDescendants().OfType<RadioButton>()) radio.GroupName = null;
         foreach (var name in new[] { "S302.ini", "S302.log", "S302.exit", "S302.run", "S302.lock", "pac_user.txt", "dns_hosts.txt", "dns_blacklist.txt" })
             File.Delete(PathOf(name));
-        IniParser.ini_profile = "";
     }
 
     /// <summary>Opens the main window as the app does, and lets its start-up jobs run; busyMs keeps
