@@ -282,8 +282,12 @@ public partial class MainWindow : SukiWindow
 
         var enabledRules = IniParser.ini_load(rulesFilePath, "Rules", "enabled");
         // With no enabled list the old panel is kept unchanged and checkbox states are not
-        // reapplied.
-        if (string.IsNullOrEmpty(enabledRules)) return;
+        // reapplied; the settings still save once loading is done.
+        if (string.IsNullOrEmpty(enabledRules))
+        {
+            Dispatcher.UIThread.Post(() => _isInitialized = true, DispatcherPriority.Background);
+            return;
+        }
 
         var rp_proxy = this.FindControl<ScrollViewer>("rp_proxy");
         StackPanel proxyPanel;

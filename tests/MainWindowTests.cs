@@ -110,6 +110,22 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void Settings_are_saved_with_a_rules_file_that_enables_no_rule()
+    {
+        var rules = File.ReadAllText(PathOf("S302_rules.ini"));
+        File.WriteAllText(PathOf("S302_rules.ini"), rules.Replace("enabled=", "disabled="));
+        try
+        {
+            Open().Find<TextBox>("listenIPTextBox").Type("127.0.0.4");
+            Assert.Equal("127.0.0.4", Setting("listen_ip"));
+        }
+        finally
+        {
+            File.WriteAllText(PathOf("S302_rules.ini"), rules);
+        }
+    }
+
+    [AvaloniaFact]
     public void Rate_limit_keeps_digits_only_and_at_most_10000()
     {
         var box = Open().Find<TextBox>("cdnOptimal_RateLimit_TextBox");
