@@ -237,7 +237,7 @@ public partial class MainWindow
 
     private void CopyCmdEnv_Click(object sender, RoutedEventArgs e)
     {
-        CopyToClipboard("set HTTP_PROXY=\"http://127.0.0.1:80\" & set HTTPS_PROXY=\"http://127.0.0.1:80\"");
+        CopyToClipboard("set \"HTTP_PROXY=http://127.0.0.1:80\" & set \"HTTPS_PROXY=http://127.0.0.1:80\"");
     }
 
     private void CopyBashEnv_Click(object sender, RoutedEventArgs e)

@@ -265,6 +265,13 @@ public class MainWindowTests
         await Until(() => Toasts(window).Any(t => t.Title == "成功"));
         Assert.Equal("export HTTP_PROXY=\"http://127.0.0.1:80\"; export HTTPS_PROXY=\"http://127.0.0.1:80\"",
             await TopLevel.GetTopLevel(window)!.Clipboard!.TryGetTextAsync());
+
+        // The command prompt keeps quotes that stand inside the value, so they hold the whole assignment.
+        ((SukiToastManager)window.ToastManager).Toasts.Clear();
+        ButtonWith(window, "CMD").Press();
+        await Until(() => Toasts(window).Any(t => t.Title == "成功"));
+        Assert.Equal("set \"HTTP_PROXY=http://127.0.0.1:80\" & set \"HTTPS_PROXY=http://127.0.0.1:80\"",
+            await TopLevel.GetTopLevel(window)!.Clipboard!.TryGetTextAsync());
     }
 
     [AvaloniaFact]
