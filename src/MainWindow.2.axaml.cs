@@ -502,7 +502,7 @@ namespace S302_CSHARP
                         Process.Start(new ProcessStartInfo
                         {
                             FileName = "sudo",
-                            Arguments = $"setsid \"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "steamcommunity_302.cli")}\" run > /dev/null 2>&1 &",
+                            Arguments = $"setsid \"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "steamcommunity_302.cli")}\" run",
                             WorkingDirectory = WorkingDirectoryHelper.WorkingDirectory,
                             UseShellExecute = false,
                             CreateNoWindow = true
