@@ -752,12 +752,12 @@ namespace S302_CSHARP
                     if (fs.Length > _lastLogLength)
                     {
                         fs.Seek(_lastLogLength, SeekOrigin.Begin);
-                        using (var reader = new StreamReader(fs, Encoding.UTF8, false, 4096, leaveOpen: true))
-                        {
-                             newContent = await reader.ReadToEndAsync();
-                        }
-                        // The stored offset is in bytes. A multi-byte UTF-8 character split across
-                        // two reads can decode wrongly at that boundary.
+                        var bytes = new byte[fs.Length - _lastLogLength];
+                        await fs.ReadExactlyAsync(bytes);
+                        // The stored offset is in bytes. The decoder keeps the start of a
+                        // multi-byte UTF-8 character split across two reads until the rest comes.
+                        var chars = new char[_logDecoder.GetCharCount(bytes, 0, bytes.Length)];
+                        newContent = new string(chars, 0, _logDecoder.GetChars(bytes, 0, bytes.Length, chars, 0));
                         _lastLogLength = fs.Position;
                     }
                 }

@@ -65,6 +65,7 @@ namespace S302_CSHARP
         private bool _isDuplicateInstance = false;
 
         private long _lastLogLength;
+        private readonly System.Text.Decoder _logDecoder = System.Text.Encoding.UTF8.GetDecoder();
         private readonly SemaphoreSlim _logReadLock = new SemaphoreSlim(1, 1);
         private DateTime? _backgroundEntryTime;
         private bool _isErrorDialogShowing;
