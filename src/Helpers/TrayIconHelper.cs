@@ -26,6 +26,7 @@ public class TrayIconHelper
     /// </summary>
     private TrayIcon? _trayIcon;
     private Timer? _retryTimer;
+    private readonly SemaphoreSlim _retryGate = new SemaphoreSlim(1, 1);
     /// <summary>
     /// Counts retry timer ticks and is reset to 0 on success; with 10 ticks every 2000 ms, retrying
     /// lasts about 20 seconds after the initial wait fails.
@@ -177,6 +178,8 @@ public class TrayIconHelper
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
                 PrepareIcons();
+                // An icon left by an earlier attempt that failed is taken down first.
+                _trayIcon?.Dispose();
                 _trayIcon = new TrayIcon();
                 
                 // 设置托盘图标
@@ -256,6 +259,8 @@ public class TrayIconHelper
     {
         try
         {
+            // Bitmaps of an earlier attempt are released before they are made again.
+            _iconLogo?.Dispose(); _iconPlay?.Dispose(); _iconStop?.Dispose(); _iconExit?.Dispose();
             var assemblyName = Assembly.GetEntryAssembly()?.GetName().Name ?? "Steamcommunity_302";
             var logoPath = $"avares://{assemblyName}/Assets/logo_.png"; 
             
@@ -346,10 +351,13 @@ public class TrayIconHelper
     {
         _retryTimer?.Dispose();
         // The first tick fires after 2000 ms and then every 2000 ms on a thread-pool thread; the
-        // timer does not wait for the async callback to finish.
+        // timer does not wait for the async callback, so a tick that meets a retry still running
+        // is skipped.
         _retryTimer = new Timer(async _ =>
         {
-            await RetryCreateTrayIcon();
+            if (!_retryGate.Wait(0)) return;
+            try { await RetryCreateTrayIcon(); }
+            finally { _retryGate.Release(); }
         }, null, RETRY_INTERVAL_MS, RETRY_INTERVAL_MS);
     }
     
