@@ -187,8 +187,7 @@ namespace S302_CSHARP
         }
 
         /// <summary>
-        /// Starts the process without waiting. Output is redirected but never read, and the Process
-        /// handle is discarded.
+        /// Starts the process without waiting, and releases its handle.
         /// </summary>
         private static void ExecuteCommandX(string command, string arguments)
         {
@@ -196,13 +195,11 @@ namespace S302_CSHARP
             {
                 FileName = command,
                 Arguments = arguments,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
 
-            Process.Start(processStartInfo);
+            Process.Start(processStartInfo)?.Dispose();
         }
 
         private void OpenHostsBackupDir_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)
