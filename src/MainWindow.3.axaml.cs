@@ -454,7 +454,7 @@ public partial class MainWindow : SukiWindow
                 var anyChecked = groupChildCheckboxes.Any(c => c.IsChecked == true);
 
                 isUpdating = true;
-                groupCheckBox.IsChecked = allChecked;
+                groupCheckBox.IsChecked = allChecked ? true : anyChecked ? null : false;
                 // A mixed group turns three-state so the header can show a partial mark; with
                 // every child or no child checked it stays two-state.
                 groupCheckBox.IsThreeState = !allChecked && anyChecked;
@@ -469,7 +469,8 @@ public partial class MainWindow : SukiWindow
                 // Skip clicks raised while children are being set in code, so a programmatic
                 // change is not read as a user action on the whole group.
                 if (isUpdating) return;
-                bool targetState = groupCheckBox.IsChecked == true;
+                // A click on a partly checked group ticks all of it, as on an unchecked one.
+                bool targetState = !groupChildCheckboxes.All(c => c.IsChecked == true);
                 isUpdating = true;
                 // isUpdating is held true while children change, so each child's IsCheckedChanged
                 // skips recomputing the header; a single UpdateHeaderState runs after the loop.
