@@ -97,11 +97,10 @@ public partial class MainWindow : SukiWindow
                 Version_Latest = await response.Content.ReadAsStringAsync();
                 Version_Latest = Version_Latest.Trim();
 
-                // Versions are compared by removing the dots and reading what is left as an
-                // integer, e.g. "1.2.10" gives 1210 and "1.3.0" gives 130. A parse failure is
-                // swallowed by the catch below.
-                int versionLatestNum = int.Parse(Version_Latest.Replace(".", ""));
-                int currentVersionNum = int.Parse(Version.Replace(".", ""));
+                // Versions are compared part by part, so "1.3.0" is newer than "1.2.10". A parse
+                // failure is swallowed by the catch below.
+                var versionLatestNum = System.Version.Parse(Version_Latest);
+                var currentVersionNum = System.Version.Parse(Version);
 
                 if (versionLatestNum > currentVersionNum)
                 {
