@@ -125,7 +125,7 @@ public partial class MainWindow : SukiWindow
                     {
                         Helpers.NotificationHelper.ShowNotification(
                             $"Steamcommunity 302 {Version} - 发现新版本",
-                            "基础转发服务启动完成\n其他操作将在后台继续进行...");
+                            $"Ver.{Version_Latest} 可更新");
                     }
                 }
             }
@@ -146,9 +146,9 @@ public partial class MainWindow : SukiWindow
                 // 如果设置了自动最小化到托盘，检查用户是否刚进行过交互
                 if (_autoMinimizeToTray && DateTime.Now > _suppressMinimizeUntil)
                 {
-                    // The user-interaction check happens before these delays, so a change made
-                    // during the three seconds does not cancel minimizing.
+                    // A change made during the three seconds still cancels minimizing.
                     await Task.Delay(3000);
+                    if (DateTime.Now <= _suppressMinimizeUntil) return;
                     WindowState = WindowState.Minimized;
                     await Task.Delay(500);
                     // The window is hidden after it has minimized, which leaves only the tray
