@@ -181,7 +181,7 @@ namespace S302_CSHARP
         public static readonly Avalonia.StyledProperty<string?> VersionDisplayTextProperty =
             Avalonia.AvaloniaProperty.Register<MainWindow, string?>(nameof(VersionDisplayText));
 
-        private async void MainWindow_Opened(object? state)
+        private async void OnDelayedLogCheck(object? state)
         {
             await DoUpdateLogContent();
         }
@@ -189,7 +189,7 @@ namespace S302_CSHARP
         /// <summary>
         /// Starts the process without waiting, and releases its handle.
         /// </summary>
-        private static void ExecuteCommandX(string command, string arguments)
+        private static void ExecuteCommand(string command, string arguments)
         {
             var processStartInfo = new System.Diagnostics.ProcessStartInfo
             {

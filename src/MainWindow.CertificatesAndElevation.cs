@@ -182,10 +182,10 @@ public partial class MainWindow : SukiWindow
         {
             InitLogWatcher();
             // The null check stops repeated calls from stacking timers. The one timer calls
-            // MainWindow_Opened on a thread-pool thread every 500 ms, after a first 500 ms delay.
+            // OnDelayedLogCheck on a thread-pool thread every 500 ms, after a first 500 ms delay.
             if (delayedLogCheckTimer == null)
             {
-                delayedLogCheckTimer = new System.Threading.Timer(MainWindow_Opened, null, 500, 500);
+                delayedLogCheckTimer = new System.Threading.Timer(OnDelayedLogCheck, null, 500, 500);
             }
         }
         catch

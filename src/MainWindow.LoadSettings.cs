@@ -35,10 +35,10 @@ public partial class MainWindow : SukiWindow
 
             // 监听IP
             var listenIPTextBox = this.FindControl<TextBox>("listenIPTextBox");
-            var listenIp2 = this.FindControl<TextBlock>("Info_ListenIP");
+            var infoListenIP = this.FindControl<TextBlock>("Info_ListenIP");
             // A missing text box gives the same fallback address that the loader writes into an
             // empty field.
-            if (listenIp2 != null) listenIp2.Text = listenIPTextBox?.Text ?? "127.0.0.1";
+            if (infoListenIP != null) infoListenIP.Text = listenIPTextBox?.Text ?? "127.0.0.1";
 
             // 代理模式
             var proxyMode = this.FindControl<ComboBox>("ProxyMode");
@@ -230,17 +230,17 @@ public partial class MainWindow : SukiWindow
         var supportTimeUnit = this.FindControl<ComboBox>("support_timeunit_ComboBox");
         var autorunGui = this.FindControl<RadioButton>("autorunGuiRadioButton");
         var autorunNoGui = this.FindControl<RadioButton>("autorunNoGuiRadioButton");
-        var dnsMode_Toggle1 = this.FindControl<ToggleSwitch>("DNS_Mode_Setting"); // DNS 功能
-        if (dnsMode_Toggle1 != null) dnsMode_Toggle1.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Mode") == "1");
+        var dnsModeToggle = this.FindControl<ToggleSwitch>("DNS_Mode_Setting"); // DNS 功能
+        if (dnsModeToggle != null) dnsModeToggle.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Mode") == "1");
 
         // DNS 子功能
-        var dnsMode_Toggle1_cdn = this.FindControl<ToggleSwitch>("DNS_CDN_Redirect_CheckBox");
-        if (dnsMode_Toggle1_cdn != null) dnsMode_Toggle1_cdn.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_CDN_Redirect") == "1");
-        var dnsMode_Toggle1_Log = this.FindControl<ToggleSwitch>("DNS_Log_CheckBox");
-        if (dnsMode_Toggle1_Log != null) dnsMode_Toggle1_Log.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Log") == "1");
+        var dnsCdnRedirectToggle = this.FindControl<ToggleSwitch>("DNS_CDN_Redirect_CheckBox");
+        if (dnsCdnRedirectToggle != null) dnsCdnRedirectToggle.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_CDN_Redirect") == "1");
+        var dnsLogToggle = this.FindControl<ToggleSwitch>("DNS_Log_CheckBox");
+        if (dnsLogToggle != null) dnsLogToggle.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Log") == "1");
 
-        // 交换登录/退出的执行顺序
-        var dnsMode_Toggle2 = this.FindControl<ToggleSwitch>("syncExitBackendCheckBox");
+        // 退出时同时停止后端
+        var syncExitBackendToggle = this.FindControl<ToggleSwitch>("syncExitBackendCheckBox");
         // 最小化到系统托盘区
         var autoMinimizeToTrayCheckBox = this.FindControl<ToggleSwitch>("autoMinimizeToTrayCheckBox");
         // 备份文件数
@@ -250,23 +250,23 @@ public partial class MainWindow : SukiWindow
         var autorunNoneRadioButton = this.FindControl<RadioButton>("autorunNoneRadioButton");
 
         // 控制日志清空开关
-        var auto_clear_log_chk = this.FindControl<ToggleSwitch>("AutoClearLogCheckBox");
-        if (auto_clear_log_chk != null) auto_clear_log_chk.IsChecked = (IniParser.ini_load(ini_path, "Setting", "AutoClearLog") == "1"); // 默认关闭
+        var autoClearLogCheckBox = this.FindControl<ToggleSwitch>("AutoClearLogCheckBox");
+        if (autoClearLogCheckBox != null) autoClearLogCheckBox.IsChecked = (IniParser.ini_load(ini_path, "Setting", "AutoClearLog") == "1"); // 默认关闭
         // 控制日志文件清空大小
-        var auto_clear_log_Size_chk = this.FindControl<ComboBox>("AutoClearLogSizeComboBox");
-        if (auto_clear_log_Size_chk != null)
+        var autoClearLogSizeComboBox = this.FindControl<ComboBox>("AutoClearLogSizeComboBox");
+        if (autoClearLogSizeComboBox != null)
         {
             string clearLogSize = IniParser.ini_load(ini_path, "Setting", "AutoClearLog_size");
             // Only these two exact byte counts select the first two entries (104857600 is 100 MiB,
             // 1073741824 is 1 GiB). Any other value, including an empty one, selects the third
             // entry.
-            if (clearLogSize == "104857600") auto_clear_log_Size_chk.SelectedIndex = 0;
-            else if (clearLogSize == "1073741824") auto_clear_log_Size_chk.SelectedIndex = 1;
-            else auto_clear_log_Size_chk.SelectedIndex = 2; // 默认 5GB
+            if (clearLogSize == "104857600") autoClearLogSizeComboBox.SelectedIndex = 0;
+            else if (clearLogSize == "1073741824") autoClearLogSizeComboBox.SelectedIndex = 1;
+            else autoClearLogSizeComboBox.SelectedIndex = 2; // 默认 5GB
         }
         // 启用域名优化时，自动注入Hosts
-        var dnsMode_Toggle1_HostsEnable = this.FindControl<ToggleSwitch>("DNS_Custom_Hosts_CheckBox");
-        if (dnsMode_Toggle1_HostsEnable != null) dnsMode_Toggle1_HostsEnable.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Custom_Hosts") == "1"); // 默认关
+        var dnsCustomHostsToggle = this.FindControl<ToggleSwitch>("DNS_Custom_Hosts_CheckBox");
+        if (dnsCustomHostsToggle != null) dnsCustomHostsToggle.IsChecked = (IniParser.ini_load(ini_path, "Setting", "DNS_Custom_Hosts") == "1"); // 默认关
 
         // 控制 DNS_Netfilter 开关
         var dnsNetfilterGrid = this.FindControl<Grid>("DNS_Netfilter_Setting_Grid");
@@ -325,7 +325,7 @@ public partial class MainWindow : SukiWindow
         // Exactly one autorun radio button is checked: "1" selects foreground, "2" selects
         // background, and any other value selects none.
         if (autorunNoneRadioButton != null) autorunNoneRadioButton.IsChecked = (autorun != "1" && autorun != "2");
-        if (dnsMode_Toggle2 != null) dnsMode_Toggle2.IsChecked = (IniParser.ini_load(ini_path, "Setting", "Sync_Exit_Backend") == "1");
+        if (syncExitBackendToggle != null) syncExitBackendToggle.IsChecked = (IniParser.ini_load(ini_path, "Setting", "Sync_Exit_Backend") == "1");
 
         // 最小化托盘区
         string minimizeToTray = IniParser.ini_load(ini_path, "Setting", "Auto_Minimize_To_Tray");

@@ -20,9 +20,6 @@ using SukiUI.Toasts;
 using SukiUI.Dialogs;
 using S302_CSHARP.Helpers;
 using System.Linq;
-
-using TaskScheduler = Microsoft.Win32.TaskScheduler.TaskService;
-using TaskScheduler7 = Microsoft.Win32.TaskScheduler.TaskService;
 using System.Text;
 
 namespace S302_CSHARP

@@ -72,8 +72,8 @@ public partial class MainWindow
         }
         var dnsModeCheckBox = this.FindControl<ToggleSwitch>("DNS_Mode_Setting");
         IniParser.IniWrite(iniFilePath, "Setting", "DNS_Mode", dnsModeCheckBox?.IsChecked == true ? "1" : "0");
-        var dnsProcessCheckBox = this.FindControl<ToggleSwitch>("DNS_CDN_Redirect_CheckBox");
-        IniParser.IniWrite(iniFilePath, "Setting", "DNS_CDN_Redirect", dnsProcessCheckBox?.IsChecked == true ? "1" : "0");
+        var dnsCdnRedirectCheckBox = this.FindControl<ToggleSwitch>("DNS_CDN_Redirect_CheckBox");
+        IniParser.IniWrite(iniFilePath, "Setting", "DNS_CDN_Redirect", dnsCdnRedirectCheckBox?.IsChecked == true ? "1" : "0");
         var dnsLogCheckBox = this.FindControl<ToggleSwitch>("DNS_Log_CheckBox");
         IniParser.IniWrite(iniFilePath, "Setting", "DNS_Log", dnsLogCheckBox?.IsChecked == true ? "1" : "0");
         var autoClearLogCheckBox = this.FindControl<ToggleSwitch>("AutoClearLogCheckBox");
@@ -125,10 +125,10 @@ public partial class MainWindow
         IniParser.IniWrite(iniFilePath, "Setting", "listen_ip", listenIPValue);
         var cdnOptAkamai = this.FindControl<CheckBox>("cdnOptimal_Akamai_CheckBox");
         IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Akamai", cdnOptAkamai?.IsChecked == true ? "1" : "0");
-        var cdnOptCF = this.FindControl<CheckBox>("cdnOptimal_Cloudfront_CheckBox");
-        IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Cloudfront", cdnOptCF?.IsChecked == true ? "1" : "0");
-        var cdnOptCFlare = this.FindControl<CheckBox>("cdnOptimal_Cloudflare_CheckBox");
-        IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Cloudflare", cdnOptCFlare?.IsChecked == true ? "1" : "0");
+        var cdnOptCloudfront = this.FindControl<CheckBox>("cdnOptimal_Cloudfront_CheckBox");
+        IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Cloudfront", cdnOptCloudfront?.IsChecked == true ? "1" : "0");
+        var cdnOptCloudflare = this.FindControl<CheckBox>("cdnOptimal_Cloudflare_CheckBox");
+        IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Cloudflare", cdnOptCloudflare?.IsChecked == true ? "1" : "0");
         var cdnOptFastly = this.FindControl<CheckBox>("cdnOptimal_Fastly_CheckBox");
         IniParser.IniWrite(iniFilePath, "Setting", "CDN_optimal_Fastly", cdnOptFastly?.IsChecked == true ? "1" : "0");
         var rateLimitTextBox = this.FindControl<TextBox>("cdnOptimal_RateLimit_TextBox");
@@ -179,12 +179,12 @@ public partial class MainWindow
 
     public void ResetSettings_Click(object sender, RoutedEventArgs e)
     {
-        var i = new TextBlock { Text = "确定要重置所有设置吗？\n\n此操作将：\n" + "1. 删除配置文件及自定义规则\n" + "2. 移除开机启动任务\n" + "3. 停止后端服务\n" + "4. 退出程序", TextWrapping = TextWrapping.Wrap, MaxWidth = 400 };
+        var messageBlock = new TextBlock { Text = "确定要重置所有设置吗？\n\n此操作将：\n" + "1. 删除配置文件及自定义规则\n" + "2. 移除开机启动任务\n" + "3. 停止后端服务\n" + "4. 退出程序", TextWrapping = TextWrapping.Wrap, MaxWidth = 400 };
         // The reset order matters. Files are deleted first, then the startup task is removed, then
         // the backend is stopped, and only then does the app exit. An exception at any step shows
         // an error toast and the app keeps running. On macOS copies under the app base directory
         // are deleted as well.
-        DialogManager.CreateDialog().WithTitle("⚠️ 确认重置").WithContent(i).WithActionButton("取消", _ => { }, true).WithActionButton("确认重置", async _ => { try { var iniFile = WorkingDirectoryHelper.GetFilePath("S302.ini"); if (File.Exists(iniFile)) File.Delete(iniFile); var pacUserFile = WorkingDirectoryHelper.GetFilePath("pac_user.txt"); if (File.Exists(pacUserFile)) File.Delete(pacUserFile); var hostsFile = WorkingDirectoryHelper.GetFilePath("dns_hosts.txt"); if (File.Exists(hostsFile)) File.Delete(hostsFile); var blacklistFile = WorkingDirectoryHelper.GetFilePath("dns_blacklist.txt"); if (File.Exists(blacklistFile)) File.Delete(blacklistFile); if (OperatingSystem.IsMacOS()) { var appIniFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "S302.ini"); if (File.Exists(appIniFile)) File.Delete(appIniFile); var appPacUserFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pac_user.txt"); if (File.Exists(appPacUserFile)) File.Delete(appPacUserFile); var appHostsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dns_hosts.txt"); if (File.Exists(appHostsFile)) File.Delete(appHostsFile); var appBlacklistFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dns_blacklist.txt"); if (File.Exists(appBlacklistFile)) File.Delete(appBlacklistFile); } TaskSchedulerHelper.RemoveStartupTask(); await StopExistingProcessesAsync(true); CleanupAndExit(); } catch (Exception ex) { ToastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Error).WithTitle("重置失败").WithContent(ex.Message).Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3), true).Queue(); } }, false).TryShow();
+        DialogManager.CreateDialog().WithTitle("⚠️ 确认重置").WithContent(messageBlock).WithActionButton("取消", _ => { }, true).WithActionButton("确认重置", async _ => { try { var iniFile = WorkingDirectoryHelper.GetFilePath("S302.ini"); if (File.Exists(iniFile)) File.Delete(iniFile); var pacUserFile = WorkingDirectoryHelper.GetFilePath("pac_user.txt"); if (File.Exists(pacUserFile)) File.Delete(pacUserFile); var hostsFile = WorkingDirectoryHelper.GetFilePath("dns_hosts.txt"); if (File.Exists(hostsFile)) File.Delete(hostsFile); var blacklistFile = WorkingDirectoryHelper.GetFilePath("dns_blacklist.txt"); if (File.Exists(blacklistFile)) File.Delete(blacklistFile); if (OperatingSystem.IsMacOS()) { var appIniFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "S302.ini"); if (File.Exists(appIniFile)) File.Delete(appIniFile); var appPacUserFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pac_user.txt"); if (File.Exists(appPacUserFile)) File.Delete(appPacUserFile); var appHostsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dns_hosts.txt"); if (File.Exists(appHostsFile)) File.Delete(appHostsFile); var appBlacklistFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dns_blacklist.txt"); if (File.Exists(appBlacklistFile)) File.Delete(appBlacklistFile); } TaskSchedulerHelper.RemoveStartupTask(); await StopExistingProcessesAsync(true); CleanupAndExit(); } catch (Exception ex) { ToastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Error).WithTitle("重置失败").WithContent(ex.Message).Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3), true).Queue(); } }, false).TryShow();
     }
 
     public void ThemeToggle_Click(object sender, RoutedEventArgs args)

@@ -269,10 +269,10 @@ namespace S302_CSHARP
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
                 // 检查是否以root权限运行
-                var euid = Environment.UserName;
+                var userName = Environment.UserName;
                 // Compares the user name, not the numeric effective uid, so a user literally named
                 // root is what counts here.
-                return euid == "root";
+                return userName == "root";
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {

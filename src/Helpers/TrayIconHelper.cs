@@ -185,10 +185,10 @@ public class TrayIconHelper
                 // 设置托盘图标
                 var assemblyName = Assembly.GetEntryAssembly()?.GetName().Name ?? "Steamcommunity_302";
                 // Windows loads the .ico asset, other platforms the PNG.
-                var fallbackPath = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) 
+                var iconPath = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) 
                     ? $"avares://{assemblyName}/Assets/302_icon.ico"
                     : $"avares://{assemblyName}/Assets/logo_.png";
-                var uri = new Uri(fallbackPath);
+                var uri = new Uri(iconPath);
                 try
                 {
                     using var asset = Avalonia.Platform.AssetLoader.Open(uri);
