@@ -120,9 +120,9 @@ namespace S302_CSHARP
             // SukiUI中通常每一项都在一个Grid里，我们找到那个Grid就可以高亮
             while (parent != null)
             {
-                if (parent is Avalonia.Controls.Grid)
+                if (parent is Avalonia.Controls.Grid grid)
                 {
-                    highlightTarget = parent as Avalonia.Controls.Control;
+                    highlightTarget = grid;
                     break;
                 }
                 parent = parent.Parent;

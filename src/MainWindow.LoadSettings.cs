@@ -152,8 +152,7 @@ public partial class MainWindow : SukiWindow
                 {
                     // Index 1 means daily and anything else means weekly, matching how Load_S302
                     // maps "day" to index 1.
-                    string unit = (supportTimeUnit?.SelectedIndex == 1) ? "day" : "week";
-                    infoSupportDev.Text = (unit == "day") ? "已开启 (每天)" : "已开启 (每周)";
+                    infoSupportDev.Text = (supportTimeUnit?.SelectedIndex == 1) ? "已开启 (每天)" : "已开启 (每周)";
                 }
                 else
                 {

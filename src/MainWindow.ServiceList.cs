@@ -112,13 +112,13 @@ public partial class MainWindow : SukiWindow
                         AboutHeaderText = "发现新版本";
                         VersionDisplayText = $"版本: {Version} 发现新版本,点击前往";
 
-                        var toast = ToastManager.CreateToast()
+                        ToastManager.CreateToast()
                             .OfType(Avalonia.Controls.Notifications.NotificationType.Information)
                             .WithTitle("发现新版本")
                             .WithContent($"Ver.{Version_Latest} 可更新")
                             .Dismiss().ByClicking()
-                            .Dismiss().After(System.TimeSpan.FromSeconds(5));
-                        toast.Queue();
+                            .Dismiss().After(System.TimeSpan.FromSeconds(5))
+                            .Queue();
                     });
 
                     if (OperatingSystem.IsWindows())
@@ -322,7 +322,6 @@ public partial class MainWindow : SukiWindow
 
         foreach (var groupInfo in groupedRules)
         {
-            var currentGroupName = groupInfo.Key;
             var childrenInfos = groupInfo.ToList();
 
             var expanderContainer = new StackPanel();
@@ -355,8 +354,7 @@ public partial class MainWindow : SukiWindow
             DockPanel.SetDock(collapseChevron, Dock.Right);
 
             // A group takes its header icon from its first rule.
-            var groupIconSource = childrenInfos.First().iconId;
-            var hexStr = IniParser.ini_load(rulesFilePath, "ICON", groupIconSource);
+            var hexStr = IniParser.ini_load(rulesFilePath, "ICON", childrenInfos.First().iconId);
 
             var image = new Image
             {
@@ -406,8 +404,7 @@ public partial class MainWindow : SukiWindow
                 }
 
                 var contentGrid = new StackPanel { Orientation = Orientation.Horizontal };
-                var itemIconSource = info.iconId;
-                var itemHexStr = IniParser.ini_load(rulesFilePath, "ICON", itemIconSource);
+                var itemHexStr = IniParser.ini_load(rulesFilePath, "ICON", info.iconId);
 
                 var itemImage = new Image
                 {

@@ -415,7 +415,7 @@ namespace S302_CSHARP
                     if (Directory.Exists(path))
                     {
                         var files = Directory.GetFiles(path);
-                        var dirs = Directory.GetDirectories(path);
+                        Directory.GetDirectories(path);
                         if (files.Length > 0)
                         {
                             // Reads one byte from the first file, because a folder listing alone

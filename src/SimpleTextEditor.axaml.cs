@@ -440,7 +440,7 @@ public partial class SimpleTextEditor : UserControl
     {
         // Toasts appear only when the control is hosted in MainWindow; anywhere else the messages
         // are silently dropped.
-        if (TopLevel.GetTopLevel(this) is SukiWindow window && window is MainWindow mainWindow)
+        if (TopLevel.GetTopLevel(this) is MainWindow mainWindow)
         {
              mainWindow.ToastManager.CreateToast()
                  .WithTitle(title)
