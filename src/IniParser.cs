@@ -18,7 +18,6 @@ namespace S302_CSHARP
         {
             try
             {
-                // 파일이 있으면 캐시(확인 필요 시 갱신)
                 ini_profile = File.Exists(filePath) ? File.ReadAllText(filePath) : "";
 
                 // Blank lines and lines starting with ';' are skipped; a key line without '=' or

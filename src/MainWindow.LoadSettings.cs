@@ -179,7 +179,7 @@ public partial class MainWindow : SukiWindow
         {
             // 忽略异常
         }
-    } // UpdateDashboardStatus 结束
+    }
     /// <summary>
     /// Fills every option control from the Setting section of the ini file, then refreshes the
     /// summary. Each control is skipped if it cannot be found, so a missing control never stops the
@@ -188,7 +188,7 @@ public partial class MainWindow : SukiWindow
     private void Load_S302()
     {
         string ini_path = WorkingDirectoryHelper.GetFilePath("S302.ini");
-        // 1. 加载基础复选框
+        // 加载基础复选框
         var autostartCheckBox = this.FindControl<ToggleSwitch>("autostartCheckBox");
         if (autostartCheckBox != null) autostartCheckBox.IsChecked = (IniParser.ini_load(ini_path, "Setting", "autostart") == "1");
         var autoUpdateCheckBox = this.FindControl<ToggleSwitch>("autoUpdateCheckBox");

@@ -138,7 +138,7 @@ public partial class MainWindow : SukiWindow
 
     private void S302_RUN_OK()
     {
-        // 最后一步：如果启用了自动最小化到托盘，则延迟三秒后最小化窗口
+        // 如果启用了自动最小化到托盘，则延迟三秒后最小化窗口
         if (OperatingSystem.IsWindows())
         {
             Avalonia.Threading.Dispatcher.UIThread.Post(async () =>

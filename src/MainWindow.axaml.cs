@@ -143,7 +143,7 @@ namespace S302_CSHARP
             
             // 添加窗口加载完成事件处理
             this.Loaded += MainWindow_Loaded;
-            // 新增：根据系统隐藏 Mac 专属选项
+            // 非 Windows 系统隐藏 Windows 专属选项
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var sideMenu = this.FindControl<SukiUI.Controls.SukiSideMenu>("SideMenu");
@@ -256,7 +256,7 @@ namespace S302_CSHARP
             }
         }
 
-        // 添加一个方法来检查是否需要提升权限
+        // 检查是否已具有所需权限
         private static bool IsRunningWithRequiredPermissions()
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -286,7 +286,7 @@ namespace S302_CSHARP
             }
         }
 
-        // 添加一个方法来重新启动应用程序并提升权限
+        // 重新启动应用程序并提升权限
         private async void RestartWithElevatedPermissions()
         {
             // 只处理macOS平台的权限检查
