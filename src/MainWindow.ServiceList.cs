@@ -454,8 +454,8 @@ public partial class MainWindow : SukiWindow
                 // A mixed group turns three-state so the header can show a partial mark; with
                 // every child or no child checked it stays two-state.
                 groupCheckBox.IsThreeState = !allChecked && anyChecked;
-                // This line takes effect only when no child is checked, and then it leaves the
-                // header unchecked, because allChecked was already assigned above.
+                // The condition holds only when every child is checked, where the header is
+                // already checked above, so this line changes nothing.
                 if (!groupCheckBox.IsThreeState && anyChecked) groupCheckBox.IsChecked = true;
                 isUpdating = false;
             }
